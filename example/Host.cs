@@ -1,14 +1,12 @@
 /*
- * Does the game's part for the example and the tests: loads the mod from the repository root,
- * builds a powered flatscreen television facing south from the patched def on a map with two
- * free colonists, one watching it, and runs the example's commands on it.
+ * Does the game's part for the example and the tests: loads the mod from the repository root and
+ * builds a flatscreen television on a map with two colonists, one watching it.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -17,113 +15,95 @@ using UnityEngine;
 using Verse;
 using Verse.AI;
 
-namespace RimStream.Example
+namespace RimStream.Example;
+
+public class Host
 {
-    public class Host
+    private readonly List<Def> _defs = new List<Def>();
+    public readonly Map Map = new Map();
+    public readonly Pawn Watcher = new Pawn(), Other = new Pawn();
+    public ThingWithComps Tv;
+
+    public Host()
     {
-        private readonly List<Def> _defs = new List<Def>();
-        public readonly Map Map = new Map();
-        public readonly Pawn Watcher = new Pawn(), Other = new Pawn();
-        public ThingWithComps Tv;
-
-        public Host()
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(root + "/About/About.xml")) root = Path.GetDirectoryName(root.TrimEnd('/'));
+        var mod = typeof(RimStreamMod).Assembly;
+        var pack = new ModContentPack { RootDir = root, PackageId = XElement.Load(root + "/About/About.xml").Element("packageId").Value };
+        LoadedModManager.RunningMods.Clear();
+        LoadedModManager.RunningMods.Add(pack);
+        foreach (var t in mod.GetTypes().Where(t => t.IsSubclassOf(typeof(Mod)))) Activator.CreateInstance(t, pack);
+        var vanilla = XDocument.Load(root + "/stubs/RimWorld/Televisions.xml");
+        foreach (var op in Files(root + "/Patches").Elements())
+            foreach (var target in vanilla.XPathSelectElements((string)op.Element("xpath"))) target.Add(op.Element("value").Elements());
+        foreach (var e in Files(root + "/Defs").Append(vanilla.Root).Elements())
         {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(root + "/About/About.xml")) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var mod = typeof(RimStreamMod).Assembly;
-            var pack = new ModContentPack { RootDir = root, PackageId = XElement.Load(root + "/About/About.xml").Element("packageId").Value };
-            LoadedModManager.RunningMods.Clear();
-            LoadedModManager.RunningMods.Add(pack);
-            foreach (var t in mod.GetTypes().Where(t => t.IsSubclassOf(typeof(Mod)))) Activator.CreateInstance(t, pack);
-            var vanilla = XDocument.Load(root + "/stubs/RimWorld/Televisions.xml");
-            foreach (var op in Files(root + "/Patches").Elements("Operation").Where(op => (string)op.Attribute("Class") == "PatchOperationAdd"))
-                foreach (var target in vanilla.XPathSelectElements((string)op.Element("xpath"))) target.Add(op.Element("value").Elements());
-            // Only what the stand-in's defs hold is read.
-            foreach (var e in Files(root + "/Defs").Append(vanilla.Root).Elements().Where(e => e.Attribute("Abstract") == null))
-            {
-                var size = ((string)e.Element("graphicData")?.Element("drawSize"))?.Trim('(', ')').Split(',').Select(float.Parse).ToArray();
-                var def = e.Name == "ThingDef" ? new ThingDef
-                {
-                    drawSize = new Vector2 { x = size[0], y = size[1] },
-                    comps = e.Descendants("compClass").Select(c => new CompProperties { compClass = mod.GetType(c.Value) ?? typeof(Def).Assembly.GetType("RimWorld." + c.Value) }).ToList()
-                } : e.Name == "ThoughtDef" ? new ThoughtDef() : e.Name == "KeyBindingDef" ? new KeyBindingDef() : (Def)null;
-                if (def != null) { def.defName = (string)e.Element("defName"); _defs.Add(def); }
-            }
-            foreach (var t in mod.GetTypes())
-            {
-                if (t.IsDefined(typeof(DefOf), false)) foreach (var f in t.GetFields()) f.SetValue(null, _defs.Find(d => d.defName == f.Name));
-                if (t.IsDefined(typeof(StaticConstructorOnStartup), false)) RuntimeHelpers.RunClassConstructor(t.TypeHandle);
-            }
-            Find.Selector.SelectedObjects.Clear();
-            Watcher.CurJob = new Job { def = new JobDef { defName = "WatchTelevision" } };
-            Other.CurJob = new Job { def = new JobDef { defName = "Wait" } };
-            Map.mapPawns.FreeColonistsSpawned.AddRange(new[] { Watcher, Other });
-            Watcher.CurJob.targetA = Tv = Build("FlatscreenTelevision");
+            var def = (Def)Activator.CreateInstance(typeof(Def).Assembly.GetTypes().FirstOrDefault(t => t.Name == e.Name.LocalName) ?? typeof(Def));
+            def.defName = (string)e.Element("defName");
+            _defs.Add(def);
+            if (!(def is ThingDef thing)) continue;
+            var size = e.Element("graphicData").Element("drawSize").Value.Trim('(', ')').Split(',');
+            thing.drawSize = new Vector2 { x = float.Parse(size[0]), y = float.Parse(size[1]) };
+            thing.comps = e.Descendants("compClass").Select(c => new CompProperties { compClass = mod.GetType(c.Value) ?? typeof(Def).Assembly.GetType("RimWorld." + c.Value) }).ToList();
         }
-
-        private static IEnumerable<XElement> Files(string dir) => Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f).Select(f => XElement.Load(f));
-
-        /// <summary>A powered thing of the def on the map, facing south, its comps made from the def's list.</summary>
-        public ThingWithComps Build(string defName)
+        foreach (var t in mod.GetTypes())
         {
-            var thing = new ThingWithComps { def = (ThingDef)_defs.Find(d => d.defName == defName), Rotation = Rot4.South, Map = Map };
-            thing.InitializeComps();
-            thing.GetComp<CompPowerTrader>().PowerOn = true;
-            return thing;
+            if (t.IsDefined(typeof(DefOf), false)) foreach (var f in t.GetFields()) f.SetValue(null, _defs.Find(d => d.defName == f.Name));
+            if (t.IsDefined(typeof(StaticConstructorOnStartup), false)) RuntimeHelpers.RunClassConstructor(t.TypeHandle);
         }
+        Find.Selector.SelectedObjects.Clear();
+        Watcher.CurJob = new Job { def = new JobDef { defName = "WatchTelevision" } };
+        Other.CurJob = new Job { def = new JobDef { defName = "Wait" } };
+        Map.mapPawns.FreeColonistsSpawned.AddRange(new[] { Watcher, Other });
+        Watcher.CurJob.targetA = Tv = Build("FlatscreenTelevision");
+    }
 
-        /// <summary>At 60 ticks a real second; a despawned television is not ticked.</summary>
-        public void Tick(int n)
+    private static IEnumerable<XElement> Files(string dir) => Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f).Select(f => XElement.Load(f));
+
+    /// <summary>Powered, facing south, with the def's comps.</summary>
+    public ThingWithComps Build(string defName)
+    {
+        var thing = new ThingWithComps { def = (ThingDef)_defs.Find(d => d.defName == defName), Rotation = Rot4.South, Map = Map };
+        thing.InitializeComps();
+        thing.GetComp<CompPowerTrader>().PowerOn = true;
+        return thing;
+    }
+
+    /// <summary>60 ticks a real second; not while despawned.</summary>
+    public void Tick(int n) { for (int i = 0; i < n && Tv.Map != null; i++) { Tv.AllComps.ForEach(c => c.CompTick()); Thread.Sleep(16); } }
+
+    private List<Command> Gizmos() => Tv.AllComps.SelectMany(c => c.CompGetGizmosExtra()).OfType<Command>().ToList();
+
+    /// <summary>Runs one command of the example and returns what it prints, or null.</summary>
+    public string Run(string line)
+    {
+        var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Append("").ToArray();
+        var comps = Tv.AllComps;
+        switch (a[0])
         {
-            for (int i = 0; i < n && Tv.Map != null; i++) { Tv.AllComps.ForEach(c => c.CompTick()); Thread.Sleep(16); }
+            case "tick": Tick(int.Parse(a[1])); break;
+            case "select": Find.Selector.SelectedObjects.Add(Tv); break;
+            case "deselect": Find.Selector.SelectedObjects.Clear(); break;
+            case "key":
+                var key = a[1] == "toggle" ? RimStreamKeyBindingDefOf.RimStream_ToggleScreen : RimStreamKeyBindingDefOf.RimStream_CycleSource;
+                key.KeyDownEvent = true;
+                Tick(1);
+                key.KeyDownEvent = false;
+                break;
+            case "gizmos": return string.Join("\n", Gizmos().Select((g, i) => i + ": " + g.defaultLabel + " | " + g.defaultDesc.Replace("\n", " ")));
+            case "gizmo": Gizmos()[int.Parse(a[1])].ProcessInput(); break;
+            case "inspect": return string.Join("\n", comps.Select(c => c.CompInspectStringExtra()).Where(s => s != null));
+            case "power": Tv.GetComp<CompPowerTrader>().PowerOn = a[1] == "on"; break;
+            case "rotate": return (Tv.Rotation = (Rot4)((int)(Tv.Rotation + 1) % 4)).ToString();
+            case "despawn": Tv.Map = null; comps.ForEach(c => c.PostDeSpawn(Map, DestroyMode.Vanish)); break;
+            case "destroy": if (Tv.Map != null) Run("despawn"); comps.ForEach(c => c.PostDestroy(DestroyMode.Vanish, Map)); break;
+            case "memories": return string.Join("\n", new[] { Watcher, Other }.Select(p => string.Join(" ", p.needs.mood.thoughts.memories.Memories.Select(d => d.defName))));
+            case "draw":
+                GenDraw.LastMaterial = null;
+                comps.ForEach(c => c.PostDraw());
+                var (m, tex) = (GenDraw.LastMatrix, GenDraw.LastMaterial?.mainTexture);
+                return tex == null ? "nothing drawn" : $"quad at ({m.position.x}, {m.position.y}, {m.position.z}), {m.scale.x} x {m.scale.z}, texture {tex.width}x{tex.height}";
         }
-
-        private List<Command> Gizmos() => Tv.AllComps.SelectMany(c => c.CompGetGizmosExtra()).OfType<Command>().ToList();
-
-        /// <summary>Runs one command of the example and returns what it prints, or null.</summary>
-        public string Run(string line)
-        {
-            var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Append("").ToArray();
-            var comps = Tv.AllComps;
-            switch (a[0])
-            {
-                case "tick": Tick(int.Parse(a[1])); break;
-                case "select": Find.Selector.SelectedObjects.Add(Tv); break;
-                case "deselect": Find.Selector.SelectedObjects.Clear(); break;
-                case "key":
-                    var key = a[1] == "toggle" ? RimStreamKeyBindingDefOf.RimStream_ToggleScreen : RimStreamKeyBindingDefOf.RimStream_CycleSource;
-                    key.KeyDownEvent = true;
-                    Tick(1);
-                    key.KeyDownEvent = false;
-                    break;
-                case "gizmos": return string.Join("\n", Gizmos().Select((g, i) => i + ": " + g.defaultLabel + " | " + g.defaultDesc.Replace("\n", " ")));
-                case "gizmo": Gizmos()[int.Parse(a[1])].ProcessInput(); break;
-                case "inspect": return string.Join("\n", comps.Select(c => c.CompInspectStringExtra()).Where(s => s != null));
-                case "power": Tv.GetComp<CompPowerTrader>().PowerOn = a[1] == "on"; break;
-                case "rotate": return (Tv.Rotation = (Rot4)((int)(Tv.Rotation + 1) % 4)).ToString();
-                case "save": var saved = new XElement("thing"); Scribe.Expose(saved, true, Tv.ExposeData); saved.Save(a[1]); break;
-                // A fresh television of the same def with the saved values, as a loaded game makes it.
-                case "load": var tv = Build(Tv.def.defName); Scribe.Expose(XElement.Load(a[1]), false, tv.ExposeData); Watcher.CurJob.targetA = Tv = tv; break;
-                case "despawn": Tv.Map = null; comps.ForEach(c => c.PostDeSpawn(Map, DestroyMode.Vanish)); break;
-                case "destroy": if (Tv.Map != null) Run("despawn"); comps.ForEach(c => c.PostDestroy(DestroyMode.Vanish, Map)); break;
-                case "memories": return string.Join("\n", new[] { Watcher, Other }.Select(p => (p == Watcher ? "watcher:" : "other:") + string.Concat(p.needs.mood.thoughts.memories.Memories.Select(d => " " + d.defName))));
-                case "draw":
-                    GenDraw.LastMaterial = null;
-                    comps.ForEach(c => c.PostDraw());
-                    var tex = GenDraw.LastMaterial?.mainTexture;
-                    if (tex == null) return "nothing drawn";
-                    // PPM rows go top first, the texture's bottom first.
-                    using (var f = File.Create(a[1] == "" ? "screen.ppm" : a[1]))
-                    {
-                        f.Write(Encoding.ASCII.GetBytes($"P6 {tex.width} {tex.height} 255\n"));
-                        for (int y = tex.height - 1; y >= 0; y--) f.Write(tex.GetRawTextureData().Skip(y * tex.width * 4).Take(tex.width * 4).Where((b, i) => i % 4 < 3).ToArray());
-                    }
-                    var m = GenDraw.LastMatrix;
-                    return $"{GenDraw.LastMesh.name} at ({m.position.x}, {m.position.y}, {m.position.z}), {m.scale.x} x {m.scale.z}, texture {tex.width}x{tex.height}";
-                case "": break;
-                default: return "unknown command";
-            }
-            return null;
-        }
+        return null;
     }
 }

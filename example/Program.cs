@@ -1,7 +1,4 @@
-/*
- * Starts the example: loads RimStream as the game would, then runs the commands read from standard
- * input, one a line, printing what each gives.
- */
+/* Starts the example: runs the commands read from standard input, one a line. */
 using System;
 using System.Globalization;
 using RimStream.Example;

@@ -1,7 +1,6 @@
 /*
  * Stand-in for the game (Verse, RimWorld) and UnityEngine, which cannot run here: only what
- * RimStream and its example host call. Sounds and log lines are printed, saving goes to XML,
- * nothing is drawn or uploaded, and the last draw is kept to be read back.
+ * RimStream and its example host call. Nothing is drawn; the last draw is kept to be read back.
  */
 using System;
 using System.Collections.Generic;
@@ -33,7 +32,6 @@ namespace Verse
         {
             foreach (var p in def.comps) { var c = (ThingComp)Activator.CreateInstance(p.compClass); c.parent = this; AllComps.Add(c); c.Initialize(p); }
         }
-        public void ExposeData() => AllComps.ForEach(c => c.PostExposeData());
     }
     public class Pawn : Thing { public Job CurJob; public Pawn_NeedsTracker needs = new(); }
     public class Map { public MapPawns mapPawns = new(); }
@@ -57,19 +55,14 @@ namespace Verse
     public class Command_Action : Command { public Action action; public override void ProcessInput() => action(); }
     public static class Log { public static void Message(string text) => Console.WriteLine(text); }
     public static class Find { public static readonly Selector Selector = new(); }
-    public static class Scribe
-    {
-        public static XElement node; public static bool saving;
-        public static void Expose(XElement node, bool saving, Action expose) { Scribe.node = node; Scribe.saving = saving; expose(); Scribe.node = null; }
-    }
+    /// <summary>Loads only, from the node set by Mod.GetSettings.</summary>
     public static class Scribe_Values
     {
-        /// <summary>A value equal to its default is not written; one not found loads as the default.</summary>
+        public static XElement node;
         public static void Look<T>(ref T value, string label, T defaultValue = default)
         {
-            var e = Scribe.node?.Element(label);
-            if (Scribe.node != null && !Scribe.saving) value = e == null ? defaultValue : (T)Convert.ChangeType(e.Value, typeof(T), CultureInfo.InvariantCulture);
-            else if (Scribe.node != null && !Equals(value, defaultValue)) Scribe.node.Add(new XElement(label, Convert.ToString(value, CultureInfo.InvariantCulture)));
+            var e = node?.Element(label);
+            if (node != null) value = e == null ? defaultValue : (T)Convert.ChangeType(e.Value, typeof(T), CultureInfo.InvariantCulture);
         }
     }
     public class ModContentPack { public string RootDir, PackageId; }
@@ -84,21 +77,20 @@ namespace Verse
         {
             var settings = new T();
             var file = ConfigFolder + "/Mod_" + Content.PackageId + "_" + GetType().Name + ".xml";
-            if (File.Exists(file)) Scribe.Expose(XElement.Load(file).Element("ModSettings"), false, settings.ExposeData);
+            if (File.Exists(file)) { Scribe_Values.node = XElement.Load(file).Element("ModSettings"); settings.ExposeData(); Scribe_Values.node = null; }
             return settings;
         }
     }
     public static class ContentFinder<T> where T : class
     {
-        /// <summary>Textures/{itemPath}.png of the first running mod that has it, not decoded.</summary>
         public static T Get(string itemPath) => LoadedModManager.RunningMods.Select(m => m.RootDir + "/Textures/" + itemPath + ".png").Where(File.Exists).Select(f => new Texture2D(0, 0, 0, false) { name = f } as T).FirstOrDefault();
     }
     public static class GenDraw
     {
-        public static Mesh LastMesh; public static Matrix4x4 LastMatrix; public static Material LastMaterial;
-        public static void DrawMeshNowOrLater(Mesh mesh, Matrix4x4 matrix, Material material, bool drawNow) { LastMesh = mesh; LastMatrix = matrix; LastMaterial = material; }
+        public static Matrix4x4 LastMatrix; public static Material LastMaterial;
+        public static void DrawMeshNowOrLater(Mesh mesh, Matrix4x4 matrix, Material material, bool drawNow) { LastMatrix = matrix; LastMaterial = material; }
     }
-    public static class MeshPool { public static readonly Mesh plane10 = new() { name = "plane10" }; }
+    public static class MeshPool { public static readonly Mesh plane10 = new(); }
     public static class ShaderDatabase { public static readonly Shader Transparent = new(); }
     public class StaticConstructorOnStartup : Attribute { }
 }
@@ -126,7 +118,7 @@ namespace RimWorld
 
 namespace UnityEngine
 {
-    public class Object { public string name; public bool destroyed; public static void Destroy(Object obj) { obj.destroyed = true; } }
+    public class Object { public string name; public static void Destroy(Object obj) { } }
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Bilinear }
     public class Texture2D : Object
@@ -135,7 +127,7 @@ namespace UnityEngine
         public FilterMode filterMode;
         private byte[] _data;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
-        public void LoadRawTextureData(byte[] data) { _data = (byte[])data.Clone(); }
+        public void LoadRawTextureData(byte[] data) => _data = data;
         public byte[] GetRawTextureData() => _data;
         public void Apply(bool updateMipmaps) { }
     }
@@ -150,7 +142,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     }
     public struct Quaternion { public static Quaternion identity => default; }
-    /// <summary>Keeps what TRS was given; rotation is always identity here.</summary>
     public struct Matrix4x4
     {
         public Vector3 position, scale;
