@@ -1,7 +1,4 @@
-/*
- * Does the game's part for the example and the tests: loads the mod from the repository root and
- * builds a flatscreen television on a map with two colonists, one watching it.
- */
+/* Does the game's part: loads the mod and builds a television, one colonist watching it, one waiting at it. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,7 +52,7 @@ public class Host
         Watcher.CurJob = new Job { def = new JobDef { defName = "WatchTelevision" } };
         Other.CurJob = new Job { def = new JobDef { defName = "Wait" } };
         Map.mapPawns.FreeColonistsSpawned.AddRange(new[] { Watcher, Other });
-        Watcher.CurJob.targetA = Tv = Build("FlatscreenTelevision");
+        Watcher.CurJob.targetA = Other.CurJob.targetA = Tv = Build("FlatscreenTelevision");
     }
 
     private static IEnumerable<XElement> Files(string dir) => Directory.GetFiles(dir, "*.xml", SearchOption.AllDirectories).OrderBy(f => f).Select(f => XElement.Load(f));
@@ -83,7 +80,6 @@ public class Host
         {
             case "tick": Tick(int.Parse(a[1])); break;
             case "select": Find.Selector.SelectedObjects.Add(Tv); break;
-            case "deselect": Find.Selector.SelectedObjects.Clear(); break;
             case "key":
                 var key = a[1] == "toggle" ? RimStreamKeyBindingDefOf.RimStream_ToggleScreen : RimStreamKeyBindingDefOf.RimStream_CycleSource;
                 key.KeyDownEvent = true;

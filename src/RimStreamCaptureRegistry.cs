@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace RimStream;
 
-/// <summary>The mod's Windows Graphics Capture bridge; a frame is BGRA, rows top-down, valid until the session's next read or stop.</summary>
+/// <summary>The mod's native capture bridge; a frame is BGRA, rows top-down.</summary>
 public static class WgcNative
 {
     private const string Dll = "RimStreamWgc";

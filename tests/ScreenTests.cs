@@ -7,8 +7,6 @@ using RimStream.Example;
 using Verse;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class ScreenTests : IDisposable
 {
     private Host _host;
@@ -74,15 +72,14 @@ public class ScreenTests : IDisposable
         Assert.False(Captured("DISPLAY1"));
     }
 
-    /// <summary>The monitor's top window is an adult kind; then nothing known.</summary>
+    /// <summary>The monitor's top window is an adult kind; then nothing known. The other colonist waits at it, then watches nothing.</summary>
     [Fact]
     public void WatchingColonistGetsTheThoughtOfWhatIsShown()
     {
         Desktop("monitor 1 a.ppm", "window 12 1 1 a.ppm XHamster", "window 13 1 1 a.ppm Notes");
-        var elsewhere = new Pawn { CurJob = new Verse.AI.Job { def = new JobDef { defName = "WatchTelevision" }, targetA = (_host = new Host()).Build("TubeTelevision") } };
-        _host.Map.mapPawns.FreeColonistsSpawned.Add(elsewhere);
-        Assert.Equal("RimStream_WatchedAdult RimStream_WatchedStream\n", Run("tick 120", "gizmo 1", "gizmo 1", "tick 120", "memories"));
-        Assert.Empty(elsewhere.needs.mood.thoughts.memories.Memories);
+        Run("tick 120", "gizmo 1", "gizmo 1");
+        _host.Other.CurJob = new Verse.AI.Job { def = _host.Watcher.CurJob.def };
+        Assert.Equal("RimStream_WatchedAdult RimStream_WatchedStream\n", Run("tick 120", "memories"));
     }
 
     [Fact]

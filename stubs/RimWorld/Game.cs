@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game (Verse, RimWorld) and UnityEngine, which cannot run here: only what
- * RimStream and its example host call. Nothing is drawn; the last draw is kept to be read back.
+ * Stand-in for the game (Verse, RimWorld) and UnityEngine, which cannot run here. Nothing is
+ * drawn; the last draw is kept to be read back.
  */
 using System;
 using System.Collections.Generic;
@@ -70,7 +70,7 @@ namespace Verse
     public class ModSettings { public virtual void ExposeData() { } }
     public class Mod
     {
-        public static string ConfigFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RimWorld", "Config");
+        public static string ConfigFolder = "Config";
         public ModContentPack Content;
         public Mod(ModContentPack content) { Content = content; }
         public T GetSettings<T>() where T : ModSettings, new()

@@ -67,8 +67,8 @@ int GetWindowTextW(H w, uint16_t *buf, int max) {
 typedef struct { int kind; H h; uint8_t *frame; } Session;
 int RSW_IsSupported(void) { Item it[64]; return load(it) >= 0; }
 static Session *start(int kind, H h) {
-    Session *s = find(kind, h) ? malloc(sizeof *s) : NULL;
-    if (s) *s = (Session){ kind, h, NULL };
+    Session *s = find(kind, h) ? calloc(1, sizeof *s) : NULL;
+    if (s) s->kind = kind, s->h = h;
     return s;
 }
 Session *RSW_StartWindow(H w) { return start(1, w); }
