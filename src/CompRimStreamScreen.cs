@@ -95,7 +95,7 @@ namespace RimStream
         /// </summary>
         private string _registeredLabel;
         private int _sourceValidationTicks;
-        private int _moodCheckInterval;
+        private int _moodCheckTicks;
         /// <summary>
         /// Null when the parent has no power comp, in which case power is not required.
         /// </summary>
@@ -267,7 +267,7 @@ namespace RimStream
             }
 
             // Counts only active ticks, because inactive ticks return above.
-            if (++_moodCheckInterval >= 120) { _moodCheckInterval = 0; CheckWatchingPawns(); }
+            if (++_moodCheckTicks >= 120) { _moodCheckTicks = 0; CheckWatchingPawns(); }
         }
 
         /// <summary>
