@@ -347,9 +347,9 @@ namespace RimStream
             var s = RimStreamMod.Settings;
             float offX = s?.offsetX ?? 0f, offY = s?.offsetY ?? -0.638f;
             float scale = s?.screenScale ?? 0.79f;
-            int ar = (s != null && s.aspectW > 0) ? s.aspectW : 16;
-            int ab = (s != null && s.aspectH > 0) ? s.aspectH : 9;
-            float w = scale * parent.Graphic.drawSize.x, h = w * ab / ar;
+            int aw = (s != null && s.aspectW > 0) ? s.aspectW : 16;
+            int ah = (s != null && s.aspectH > 0) ? s.aspectH : 9;
+            float w = scale * parent.Graphic.drawSize.x, h = w * ah / aw;
             Matrix4x4 m = Matrix4x4.TRS(parent.DrawPos + new Vector3(offX, 0.0234375f, -offY), Quaternion.identity, new Vector3(w, 1f, h));
             GenDraw.DrawMeshNowOrLater(MeshPool.plane10, m, ScreenMat, false);
         }
