@@ -258,7 +258,7 @@ namespace RimStream
             // DateTime ticks are 100 ns, so this gives seconds. The default interval of 0.0333 s
             // allows about 30 uploads per real second; at 60 ticks per second, roughly every
             // second tick uploads.
-            double now = DateTime.UtcNow.Ticks / 10000000.0;
+            double now = DateTime.UtcNow.Ticks / (double)TimeSpan.TicksPerSecond;
             float interval = RimStreamMod.Settings?.FrameInterval ?? 0.033333335f;
             if (now - _lastDisplayTime >= interval)
             {
